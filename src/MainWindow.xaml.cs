@@ -415,6 +415,7 @@ namespace WTFormatConverter
       contextMenu = new System.Windows.Controls.ContextMenu();
       contextMenu.Background = new SolidColorBrush(Colors.Black);
       contextMenu.BorderBrush = new SolidColorBrush(Colors.Black);
+      contextMenu.Opened += ContextMenu_Opened;
 
       System.Windows.Controls.MenuItem undo = new System.Windows.Controls.MenuItem();
       undo.Command = ApplicationCommands.Undo;

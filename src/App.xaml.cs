@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WTFormatConverter
+{
+  public partial class App : Application
+  {
+  }
+}
