@@ -485,8 +485,8 @@ namespace WTFormatConverter
 
     /// <summary>
     /// Returns true when the caller should abort. The left button means Save As, and the action is
-    /// aborted if that dialog is dismissed. The middle button discards changes. The right button
-    /// cancels.
+    /// aborted if that dialog is dismissed. The middle button discards changes. The right button,
+    /// or closing the dialog without a button, cancels.
     /// </summary>
     private bool ShowSaveConfirmDialog()
     {
@@ -509,6 +509,10 @@ namespace WTFormatConverter
             isCancel = true;
             break;
         }
+      }
+      else
+      {
+        isCancel = true;
       }
       return isCancel;
     }
@@ -636,7 +640,15 @@ namespace WTFormatConverter
       template.SeparatorString = textBoxEtc.Text;
       template.TemplateString = textBoxTemplate.Text;
 
-      template.SaveTamplate(dialog.FileName);
+      try
+      {
+        template.SaveTamplate(dialog.FileName);
+      }
+      catch (Exception ex)
+      {
+        MessageBox.Show(Properties.Resources.CannotSave + ":" + ex.Message);
+        return false;
+      }
       templateFilePath = dialog.FileName;
 
       updateApplicationState(EApplicationState.TemplateExists_NoEdit);
@@ -692,6 +704,19 @@ namespace WTFormatConverter
 
     private void FileOpenCommand()
     {
+      // Opening replaces the template text, so unsaved edits are offered for saving first, as on
+      // close.
+      switch (applicationState)
+      {
+        case EApplicationState.TemplateNotExists_Editing:
+        case EApplicationState.TemplateExists_Editing:
+          if (ShowSaveConfirmDialog())
+          {
+            return;
+          }
+          break;
+      }
+
       Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
 
       if (Directory.Exists(setting.RecentFolder))
@@ -816,11 +841,21 @@ namespace WTFormatConverter
         return;
       }
 
-      // Encoding.UTF8 writes a byte-order mark, and false replaces any existing file.
-      StreamWriter sw = new StreamWriter(dialog.FileName, false, System.Text.Encoding.UTF8);
-      sw.Write(textBoxOutput.Text);
-      sw.Flush();
-      sw.Close();
+      try
+      {
+        // Encoding.UTF8 writes a byte-order mark, and false replaces any existing file. The using
+        // block closes the file even when the write fails.
+        using (StreamWriter sw = new StreamWriter(dialog.FileName, false, System.Text.Encoding.UTF8))
+        {
+          sw.Write(textBoxOutput.Text);
+          sw.Flush();
+          sw.Close();
+        }
+      }
+      catch (Exception ex)
+      {
+        MessageBox.Show(Properties.Resources.CannotSave + ":" + ex.Message);
+      }
     }
 
     private void MinimizeWindow()
