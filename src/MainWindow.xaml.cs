@@ -371,10 +371,10 @@ namespace WTFormatConverter
         // a stored 1200 becomes 800. PresentationSource is available here because the window has
         // loaded.
         double scaleFactor = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.M11;
-        Left = (double)(setting.X * scaleFactor);
-        Top = (double)(setting.Y * scaleFactor);
-        Width = (double)(setting.Width * scaleFactor);
-        Height = (double)(setting.Height * scaleFactor);
+        Left = setting.X * scaleFactor;
+        Top = setting.Y * scaleFactor;
+        Width = setting.Width * scaleFactor;
+        Height = setting.Height * scaleFactor;
 
         // A vanished folder is cleared so that the dialogs and the default template path do not
         // point at it.
@@ -903,7 +903,7 @@ namespace WTFormatConverter
       MONITORINFOEX monitor = new MONITORINFOEX();
       // MONITOR_DEFAULTTONEAREST returns the closest monitor even when the window is off all
       // screens. rcWork is in device pixels, hence the scaling.
-      GetMonitorInfo(MonitorFromWindow(Process.GetCurrentProcess().MainWindowHandle, (int)MONITOR_DEFAULTTONEAREST), monitor);
+      GetMonitorInfo(MonitorFromWindow(Process.GetCurrentProcess().MainWindowHandle, MONITOR_DEFAULTTONEAREST), monitor);
 
       double scaleFactor = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.M11;
       Left = monitor.rcWork.left * scaleFactor;
@@ -941,10 +941,10 @@ namespace WTFormatConverter
     private void StoreCurrentWindowGeometory()
     {
       double scaleFactor = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.M11;
-      windowRect.X = Left * (1 / scaleFactor); ;
-      windowRect.Y = Top * (1 / scaleFactor); ;
-      windowRect.Width = Width * (1 / scaleFactor); ;
-      windowRect.Height = Height * (1 / scaleFactor); ;
+      windowRect.X = Left * (1 / scaleFactor);
+      windowRect.Y = Top * (1 / scaleFactor);
+      windowRect.Width = Width * (1 / scaleFactor);
+      windowRect.Height = Height * (1 / scaleFactor);
     }
 
     private void RestoreCurrentWindowGeometory()
